@@ -26,7 +26,7 @@ foreach(var n in existing){if(n.Group==group&&desired.TryGetValue(n.Tag,out var 
 foreach(var(tag,item) in desired)if(!preserved.Contains(tag)&&item.FireAt>DateTimeOffset.UtcNow)notifier.AddToSchedule(new(Content(item),item.FireAt){Tag=tag,Group=group});
 var actualScheduled=notifier.GetScheduledToastNotifications().Where(n=>n.Group.StartsWith(Prefix,StringComparison.Ordinal)).Select(n=>n.Tag).ToHashSet();
 var successful=desired.Where(p=>p.Value.FireAt>DateTimeOffset.UtcNow).ToList();
-result=new{successfulIds=successful.Where(p=>actualScheduled.Contains(p.Key)).Select(p=>p.Value).OrderBy(r=>r.FireAt),truncated=false,failed=successful.Any(p=>!actualScheduled.Contains(p.Key))};}}
+result=new{successfulIds=successful.Where(p=>actualScheduled.Contains(p.Key)).Select(p=>p.Value).OrderBy(r=>r.FireAt).Select(r=>r.Id),truncated=false,failed=successful.Any(p=>!actualScheduled.Contains(p.Key))};}}
 Console.Write(JsonSerializer.Serialize(result,Json));return 0;}catch(Exception ex){Exception root=ex.GetBaseException();Console.Error.WriteLine($"Windows reminder error {root.GetType().Name} (0x{root.HResult:X8})");return 1;}
 
 static void RegisterDirectNotifier(ToastNotifier notifier,string appId)
