@@ -19,7 +19,7 @@ else{
 if(cmd.Action!="sync"||cmd.Requests is null||string.IsNullOrWhiteSpace(cmd.Owner))throw new InvalidDataException();
 var group=Prefix+Tag(cmd.Owner,"group")[..12];var history=ToastNotificationManager.History;
 foreach(var oldGroup in history.GetHistory(id).Select(n=>n.Group).Distinct().Where(g=>g.StartsWith(Prefix,StringComparison.Ordinal)&&g!=group))history.RemoveGroup(oldGroup,id);
-XmlDocument Content(Reminder item){var doc=new XElement("toast",new XAttribute("activationType","protocol"),new XAttribute("launch","garrevik://reminder/open"),new XElement("visual",new XElement("binding",new XAttribute("template","ToastGeneric"),new XElement("text",item.Title),new XElement("text",item.Body))));XmlDocument x=new();x.LoadXml(doc.ToString(SaveOptions.DisableFormatting));return x;}
+XmlDocument Content(Reminder item){XmlDocument document=new();document.LoadXml(new XElement("toast",new XAttribute("activationType","protocol"),new XAttribute("launch","garrevik://reminder/open"),new XElement("visual",new XElement("binding",new XAttribute("template","ToastGeneric"),new XElement("text",item.Title),new XElement("text",item.Body)))).ToString(SaveOptions.DisableFormatting));return document;}
 var desired=cmd.Requests.Where(r=>r.FireAt>DateTimeOffset.UtcNow).ToDictionary(r=>Tag(cmd.Owner,r.Id));
 var preserved=new HashSet<string>();
 foreach(var n in existing){if(n.Group==group&&desired.TryGetValue(n.Tag,out var item)&&n.DeliveryTime==item.FireAt&&n.Content.GetXml()==Content(item).GetXml()){preserved.Add(n.Tag);continue;}notifier.RemoveFromSchedule(n);}
